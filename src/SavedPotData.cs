@@ -1,0 +1,14 @@
+using System; // It's often good practice to include System
+
+namespace AbsorbentSoil_Il2Cpp
+{
+    [Serializable]
+    public class SavedPotData
+    {
+        public float YieldLevel;
+        public float QualityLevel;
+        public bool HadSpeedGrow;
+        public bool HadPGR;
+        public float NormalizedGrowth;
+    }
+}
