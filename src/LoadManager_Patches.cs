@@ -28,9 +28,7 @@ namespace AbsorbentSoil_Il2Cpp
             else
             {
                 if (Core.DebugMode) MelonLogger.Msg("[AbsorbentSoil] LoadManager.StartGame Postfix: SaveInfo object was null. Using 'NewGame_Context'.");
-                // With no SaveInfo (a new game), a fixed identifier is used. It is not in the
-                // new-game list in OnSceneWasLoaded, so the scene load does not refine it.
-                Core.UpdateSaveSlotContext_V2("NewGame_Initial", true);
+                Core.UpdateSaveSlotContext_V2("NewGame_Context", true);
             }
         }
     }
