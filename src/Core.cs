@@ -457,12 +457,22 @@ namespace AbsorbentSoil_Il2Cpp
                 return;
             }
             MelonLogger.Msg($"[AbsorbentSoil] ApplyModdedStatsToScenePots for slot '{_currentSaveSlotIdentifier}': Checking scene pots against {SavedPotData.Count} entries.");
+            foreach (Pot pot in UnityEngine.Object.FindObjectsOfType<Pot>())
+            {
+                if (pot.Plant != null && SavedPotData.TryGetValue(new Guid(pot.GUID.ToByteArray()), out var data))
+                {
+                    pot.Plant.YieldLevel = data.YieldLevel;
+                    pot.Plant.QualityLevel = data.QualityLevel;
+                }
+            }
         }
 
         public static void CollectAllPotStats()
         {
             if (DebugMode) MelonLogger.Msg("[AbsorbentSoil] CollectAllPotStats for slot '" + _currentSaveSlotIdentifier + "': Updating/Adding stats for pots with plants...");
             Il2CppArrayBase<Pot> allPots = UnityEngine.Object.FindObjectsOfType<Pot>();
+            foreach (Pot pot in allPots)
+                if (pot.Plant != null) PotPatch.SavePlantStats(pot);
             if (DebugMode) MelonLogger.Msg($"[AbsorbentSoil] CollectAllPotStats for slot '{_currentSaveSlotIdentifier}': Finished. Updated/Added stats for pots. Total in memory for this slot: {SavedPotData.Count}.");
         }
 
