@@ -1,0 +1,20 @@
+// Stand-in for FishNet's networking: this process is the server.
+using UnityEngine;
+
+namespace Il2CppFishNet.Managing
+{
+    public class NetworkManager
+    {
+        public bool IsServer { get; set; } = true;
+    }
+}
+
+namespace Il2CppFishNet.Object
+{
+    public class NetworkBehaviour : MonoBehaviour
+    {
+        public Il2CppFishNet.Managing.NetworkManager NetworkManager { get; } = new Il2CppFishNet.Managing.NetworkManager();
+
+        public bool IsServer => NetworkManager.IsServer;
+    }
+}
