@@ -63,7 +63,6 @@ namespace Il2CppScheduleOne.ObjectScripts
         public void RpcLogic___ResetPot_2166136261()
         {
             if (Plant != null) Destroy(Plant.gameObject);
-            Plant = null;
             SoilID = string.Empty;
             SoilLevel = 0f;
             RemainingSoilUses = 0;
