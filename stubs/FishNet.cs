@@ -5,7 +5,7 @@ namespace Il2CppFishNet.Managing
 {
     public class NetworkManager
     {
-        public bool IsServer { get; set; } = true;
+        public bool IsServer { get; } = true;
     }
 }
 

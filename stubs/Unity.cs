@@ -23,7 +23,7 @@ namespace UnityEngine
             obj._destroyed = true;
             LiveObjects.Remove(obj);
             if (obj is GameObject gameObject)
-                foreach (Component component in gameObject.Components.ToList())
+                foreach (Component component in gameObject.Components)
                     Destroy(component);
         }
 
