@@ -38,6 +38,10 @@ namespace AbsorbentSoil_Il2Cpp
         /// slot change so the next load for that slot reads the file again.
         /// </summary>
         public static bool _dataLoadedForCurrentSlot = false;
+        /// <summary>
+        /// The file whose last load threw. It is not written over until a load of it succeeds.
+        /// </summary>
+        private static string _unreadableDataFilePath = null;
 
         private const string DATA_FILE_PREFIX = "AbsorbentSoil_Pots_";
         private const string DATA_FILE_SUFFIX = ".json";
@@ -383,6 +387,11 @@ namespace AbsorbentSoil_Il2Cpp
             // The path is read once, so the write and both log lines name the same file even if
             // the slot changes meanwhile.
             string currentFilePath = CurrentDataFilePath;
+            if (currentFilePath == _unreadableDataFilePath)
+            {
+                MelonLogger.Error($"[AbsorbentSoil] Not saving pot data: \"{currentFilePath}\" could not be read, and writing would erase its entries.");
+                return;
+            }
             try
             {
                 PotDataCollection dataToSaveArray = new PotDataCollection();
@@ -400,6 +409,7 @@ namespace AbsorbentSoil_Il2Cpp
         {
             string currentFilePath = CurrentDataFilePath;
             MelonLogger.Msg("[AbsorbentSoil] Attempting to load pot data from disk for slot '" + _currentSaveSlotIdentifier + "': " + currentFilePath);
+            _unreadableDataFilePath = null;
             try
             {
                 if (!File.Exists(currentFilePath))
@@ -446,6 +456,7 @@ namespace AbsorbentSoil_Il2Cpp
                 // partial data.
                 SavedPotData.Clear();
                 _dataLoadedForCurrentSlot = false; // Mark as load failed
+                _unreadableDataFilePath = currentFilePath;
             }
         }
 

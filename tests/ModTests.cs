@@ -112,6 +112,8 @@ public class ModTests
 
             new LoadManager().StartGame(new SaveInfo { SaveSlotNumber = 6 }, false);
             Assert.Empty(Core.SavedPotData);
+            Mod.OnApplicationQuit();
+            Assert.Equal("{ broken", File.ReadAllText(SlotFile("SaveGame_6")));
         }
         finally { File.Delete(SlotFile("SaveGame_5")); File.Delete(SlotFile("SaveGame_6")); }
     }
