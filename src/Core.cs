@@ -394,13 +394,13 @@ namespace AbsorbentSoil_Il2Cpp
             }
             try
             {
-                PotDataCollection dataToSaveArray = new PotDataCollection();
-                foreach (var pair in SavedPotData) { dataToSaveArray.Pots.Add(new PotDataEntry { GUID = pair.Key.ToString(), Data = pair.Value }); }
-                string jsonToSave = JsonConvert.SerializeObject(dataToSaveArray, Formatting.Indented);
+                PotDataCollection dataToSave = new PotDataCollection();
+                foreach (var pair in SavedPotData) { dataToSave.Pots.Add(new PotDataEntry { GUID = pair.Key.ToString(), Data = pair.Value }); }
+                string jsonToSave = JsonConvert.SerializeObject(dataToSave, Formatting.Indented);
                 // The file is fully overwritten. An empty dictionary writes an empty "Pots" list,
                 // which erases the slot's earlier entries.
                 File.WriteAllText(currentFilePath, jsonToSave);
-                if (DebugMode) MelonLogger.Msg($"[AbsorbentSoil] Saved {dataToSaveArray.Pots.Count} pots to \"{currentFilePath}\" for slot '{_currentSaveSlotIdentifier}'.");
+                if (DebugMode) MelonLogger.Msg($"[AbsorbentSoil] Saved {dataToSave.Pots.Count} pots to \"{currentFilePath}\" for slot '{_currentSaveSlotIdentifier}'.");
             }
             catch (Exception e) { MelonLogger.Error($"[AbsorbentSoil] Error saving pot data to \"{currentFilePath}\" for slot '{_currentSaveSlotIdentifier}': {e.Message}"); }
         }
@@ -428,16 +428,16 @@ namespace AbsorbentSoil_Il2Cpp
                     return;
                 }
 
-                PotDataCollection deserializedDataArray = JsonConvert.DeserializeObject<PotDataCollection>(jsonFromLoad);
+                PotDataCollection deserializedData = JsonConvert.DeserializeObject<PotDataCollection>(jsonFromLoad);
 
-                if (deserializedDataArray == null || deserializedDataArray.Pots == null)
+                if (deserializedData == null || deserializedData.Pots == null)
                 {
                     SavedPotData.Clear();
                     return;
                 }
 
                 SavedPotData.Clear(); // Clear before loading from a specific file
-                foreach (var entry in deserializedDataArray.Pots)
+                foreach (var entry in deserializedData.Pots)
                 {
                     // A bad GUID is skipped and logged, and the rest of the file still loads. If a
                     // GUID appears twice, the later entry wins.
