@@ -26,7 +26,7 @@ namespace AbsorbentSoil_Il2Cpp
         /// clears it first, and the save writes the whole dictionary to the current slot's file.
         /// </summary>
         public static Dictionary<Guid, SavedPotData> SavedPotData = new Dictionary<Guid, SavedPotData>();
-        public static HarmonyLib.Harmony HarmonyInstance;
+        public static Harmony HarmonyInstance;
 
         /// <summary>
         /// Every value in the new-game list checked in OnSceneWasLoaded marks the slot as not yet
@@ -71,8 +71,6 @@ namespace AbsorbentSoil_Il2Cpp
             // DirectoryInfo from it.
             if (string.IsNullOrWhiteSpace(identifier)) return identifier;
 
-            string resolved = null;
-
             try
             {
                 var dir = new DirectoryInfo(identifier);
@@ -81,7 +79,7 @@ namespace AbsorbentSoil_Il2Cpp
                 if (dir.Parent != null &&
                     dir.Parent.Name.StartsWith("SaveGame_", StringComparison.OrdinalIgnoreCase))
                 {
-                    resolved = dir.Parent.Name;     // base slot “SaveGame_5”
+                    string resolved = dir.Parent.Name;     // base slot “SaveGame_5”
                     if (DebugMode)
                         MelonLogger.Msg($"[AbsorbentSoil] GetBaseSlotFromAutosaveIdentifier: " +
                                         $"Extracted base '{resolved}' from autosave path '{identifier}'");
@@ -105,7 +103,7 @@ namespace AbsorbentSoil_Il2Cpp
                 string safeSlot = _currentSaveSlotIdentifier;
                 // The slot text becomes part of a file name, so every character not allowed in a
                 // file name is turned into '_'.
-                foreach (char c in System.IO.Path.GetInvalidFileNameChars())
+                foreach (char c in Path.GetInvalidFileNameChars())
                     safeSlot = safeSlot.Replace(c, '_');
 
                 // This guards against an identifier that is whitespace only, which would otherwise
@@ -198,8 +196,7 @@ namespace AbsorbentSoil_Il2Cpp
         {
             if (DebugMode) MelonLogger.Msg($"[AbsorbentSoil] UpdateSaveSlotContext_V2 attempting with ID: '{gameProvidedIdentifier ?? "null"}', isLoadContext: {isLoadOperationContext}");
 
-            string
-            slotIdCandidate;
+            string slotIdCandidate;
             if (string.IsNullOrWhiteSpace(gameProvidedIdentifier))
             {
                 slotIdCandidate = "default_on_empty_input";
@@ -312,8 +309,8 @@ namespace AbsorbentSoil_Il2Cpp
 
         public override void OnInitializeMelon()
         {
-            MelonLogger.Msg($"[Absorbent Soil] Initialized.");
-            HarmonyInstance = new HarmonyLib.Harmony("com.solrerex.AbsorbentSoil_Il2Cpp");
+            MelonLogger.Msg("[Absorbent Soil] Initialized.");
+            HarmonyInstance = new Harmony("com.solrerex.AbsorbentSoil_Il2Cpp");
             HarmonyInstance.PatchAll();
         }
 

@@ -73,7 +73,7 @@ namespace AbsorbentSoil_Il2Cpp
 
             // If after the original reset, the soil level is 0 and the SoilID is empty,
             // the pot has truly reset to a default, unsoiled state (or its soil ran out).
-            if ((__instance.SoilLevel <= 0 && string.IsNullOrEmpty(__instance.SoilID)))
+            if (__instance.SoilLevel <= 0 && string.IsNullOrEmpty(__instance.SoilID))
             {
                 Core.SavedPotData.Remove(guid);
                 if (Core.DebugMode)
@@ -183,15 +183,12 @@ namespace AbsorbentSoil_Il2Cpp
                 if (Core.DebugMode) MelonLogger.Msg($"[Absorbent Soil] SavePlantStats for Pot {guid}: AppliedAdditives list is null.");
             }
 
-            float currentQuality = pot.Plant.QualityLevel;
-            float currentYield = pot.Plant.YieldLevel;
-
             // NormalizedGrowth is not set here, so it is saved as 0. The fertilizer flag is only
             // logged, never stored.
             SavedPotData potData = new SavedPotData
             {
-                YieldLevel = currentYield,
-                QualityLevel = currentQuality,
+                YieldLevel = pot.Plant.YieldLevel,
+                QualityLevel = pot.Plant.QualityLevel,
                 HadSpeedGrow = hadSpeedGrow,
                 HadPGR = hadPGR
             };

@@ -1,4 +1,4 @@
-using System; // It's often good practice to include System
+using System;
 
 namespace AbsorbentSoil_Il2Cpp
 {
