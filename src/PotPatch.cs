@@ -151,15 +151,15 @@ namespace AbsorbentSoil_Il2Cpp
                     sb.AppendLine($"[Absorbent Soil] SavePlantStats for Pot {guid}: Analyzing AppliedAdditives (Count: {pot.AppliedAdditives.Count})");
                     for(int i = 0; i < pot.AppliedAdditives.Count; i++)
                     {
-                        var addItemDebug = pot.AppliedAdditives[i];
-                        if (addItemDebug != null)
+                        var additiveItem = pot.AppliedAdditives[i];
+                        if (additiveItem != null)
                         {
-                            sb.AppendLine($"  - Index {i}: AdditiveName='{addItemDebug.AdditiveName}', InstantGrowth={addItemDebug.InstantGrowth:F2}, YieldChange={addItemDebug.YieldChange:F2}, QualityChange={addItemDebug.QualityChange:F2}");
+                            sb.AppendLine($"  - Index {i}: AdditiveName='{additiveItem.AdditiveName}', InstantGrowth={additiveItem.InstantGrowth:F2}, YieldChange={additiveItem.YieldChange:F2}, QualityChange={additiveItem.QualityChange:F2}");
                             // The debug branch also records additive names for the log. Both
                             // branches set the same flags.
-                            if (addItemDebug.InstantGrowth > 0f) { hadSpeedGrow = true; speedGrowName = addItemDebug.AdditiveName; }
-                            if (addItemDebug.YieldChange > 0f) { hadPGR = true; pgrName = addItemDebug.AdditiveName; }
-                            if (addItemDebug.AdditiveName.ToLower().Contains("fertilizer")) { hadFert = true; fertName = addItemDebug.AdditiveName; }
+                            if (additiveItem.InstantGrowth > 0f) { hadSpeedGrow = true; speedGrowName = additiveItem.AdditiveName; }
+                            if (additiveItem.YieldChange > 0f) { hadPGR = true; pgrName = additiveItem.AdditiveName; }
+                            if (additiveItem.AdditiveName.ToLower().Contains("fertilizer")) { hadFert = true; fertName = additiveItem.AdditiveName; }
                         }
                         else { sb.AppendLine($"  - Index {i}: Null additive entry."); }
                     }
